@@ -230,7 +230,7 @@ namespace NetSphere.Standard
         // pipe means the writer has closed its end.
         private static bool DrainPipe(SafeFileHandle pipe, MemoryStream sink)
         {
-            byte[] copybuf = new byte[8192];
+            byte[] buffer = new byte[8192];
             bool read = false;
             while (true)
             {
@@ -241,13 +241,13 @@ namespace NetSphere.Standard
                     int err = Marshal.GetLastWin32Error();
                     if (err != ErrorBrokenPipe)
                         throw new Win32Exception(err);
-                    available = (uint)copybuf.Length;
+                    available = (uint)buffer.Length;
                 }
                 if (available == 0)
                     return read;
-                uint wanted = Math.Min(available, (uint)copybuf.Length);
+                uint wanted = Math.Min(available, (uint)buffer.Length);
                 uint got;
-                if (!ReadFile(pipe, copybuf, wanted, out got, IntPtr.Zero))
+                if (!ReadFile(pipe, buffer, wanted, out got, IntPtr.Zero))
                 {
                     int err = Marshal.GetLastWin32Error();
                     if (err != ErrorBrokenPipe)
@@ -256,7 +256,7 @@ namespace NetSphere.Standard
                 }
                 if (got == 0)
                     return read;
-                sink.Write(copybuf, 0, (int)got);
+                sink.Write(buffer, 0, (int)got);
                 read = true;
             }
         }
